@@ -547,4 +547,51 @@ internal static class Models
         return mesh;
     }
 
+    /// <summary>The placement of <paramref name="t"/> in the space of <paramref name="root"/>, column-major: the local
+    /// position, rotation and scale of <paramref name="t"/> and of each parent up to <paramref name="root"/>, which is
+    /// left out. The identity when <paramref name="t"/> is <paramref name="root"/>.</summary>
+    public static float[] Relative(Transform t, Transform root)
+    {
+        var m = Identity();
+        // A parent acts after its child, so each one is multiplied on from the left.
+        for (var x = t; x != null && x != root; x = x.parent) m = Mul(Trs(x.localPosition, x.localRotation, x.localScale), m);
+        return m;
+    }
+
+    /// <summary>The mesh for a skinned part's renderer. A static model gives its mesh as it is. A skinned one gives a
+    /// copy whose bone indices point at the renderer's bones of the same names, with the model's weights, and whose
+    /// bind poses, one per renderer bone, are the model's for that name, else the renderer's original mesh's. A
+    /// model bone the renderer lacks goes to bone 0. The copy is kept on the model per bone layout.</summary>
+    public static Mesh ForSkinned(Model model, SkinnedMeshRenderer sk)
+    {
+        if (!model.Skinned) return model.Mesh;
+        var bones = sk.bones;
+        var names = new string[bones.Length];
+        for (var i = 0; i < names.Length; i++) names[i] = bones[i] != null ? bones[i].name : "";
+        var key = "k:" + string.Join("|", names);
+        if (model.Variants.TryGetValue(key, out var same)) return same;
+        var map = new int[model.Bones!.Length];
+        for (var b = 0; b < map.Length; b++)
+        {
+            map[b] = Array.IndexOf(names, model.Bones[b]);
+            if (map[b] >= 0) continue;
+            map[b] = 0;
+            Once($"skin:{model.Name}:{model.Bones[b]}", $"SKIN WARN: {model.Name} bone {model.Bones[b]} is not on {sk.name}; its vertices go to bone 0");
+        }
+        var bi = new int[model.VertBones!.Length];
+        for (var i = 0; i < bi.Length; i++) bi[i] = map[model.VertBones[i]];
+        var old = sk.sharedMesh != null ? sk.sharedMesh.bindposes : null;
+        var bp = new float[names.Length * 16];
+        for (var i = 0; i < names.Length; i++)
+        {
+            if (model.BindPoses.TryGetValue(names[i], out var p)) Array.Copy(p, 0, bp, i * 16, 16);
+            else if (old != null && i < old.Length) for (var k = 0; k < 16; k++) bp[i * 16 + k] = old[i][k];
+        }
+        var mesh = UnityEngine.Object.Instantiate(model.Mesh!);
+        mesh.name = model.Mesh!.name + "#" + key;
+        Skin.Set(mesh, bi, model.VertWeights!, bp, model.V!.Length, names.Length);
+        model.Variants[key] = Keep(mesh);
+        W($"bones {model.Name} onto {sk.name}: {string.Join(", ", names)}");
+        return mesh;
+    }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DiceKingdoms.Game;
+using ModCore = DiceModders.ModCore;
 using UnityEngine;
 
 namespace DiceKingdoms.CivTemplate;
@@ -239,7 +240,7 @@ internal static class Swapper
             {
                 // Wall groups are placed without a transform relative to the root. Every other
                 // group is placed relative to it.
-                mf.sharedMesh = Models.Placed(model, Models.ForStatic(model, mf.GetComponent<MeshRenderer>()), g, g.StartsWith("wall-", System.StringComparison.Ordinal) ? (UnityEngine.Matrix4x4?)null : Models.Relative(mf.transform, go.transform));
+                mf.sharedMesh = Models.Placed(model, Models.ForStatic(model, mf.GetComponent<MeshRenderer>()), g, g.StartsWith("wall-", System.StringComparison.Ordinal) ? (float[]?)null : Models.Relative(mf.transform, go.transform));
                 if (model.FloatMesh != null) Float(mf, model);
 
                 if (first == null) first = mf;
