@@ -207,19 +207,11 @@ namespace UnityEngine
         }
 
         public void SetTriangles(int[] triangles, int submesh) => submeshes[submesh] = triangles;
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
 
         /// <summary>The stand-in keeps no bounds.</summary>
         public void RecalculateBounds() { }
 
-        public bool HasVertexAttribute(VertexAttribute a) => a switch
-        {
-            VertexAttribute.Position => vertices.Length > 0,
-            VertexAttribute.Normal => normals.Length > 0,
-            VertexAttribute.TexCoord0 => uv.Length > 0,
-            VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => boneWeights.Length > 0,
-            _ => false
-        };
+        public bool HasVertexAttribute(VertexAttribute a) => a == VertexAttribute.BlendIndices && boneWeights.Length > 0;
     }
 
     public sealed class Texture2D : Object
@@ -344,5 +336,5 @@ namespace UnityEngine.SceneManagement
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, BlendWeight, BlendIndices }
+    public enum VertexAttribute { BlendIndices }
 }

@@ -10,7 +10,9 @@ namespace CivTemplate.Tests;
 
 public class JobTests
 {
-    private static CivilizationSkins Europe => Host.Plugin.Config != null ? Civs.Reskins[0] : null!;
+    public JobTests() => _ = Host.Plugin;
+
+    private static CivilizationSkins Europe => Civs.Reskins[0];
 
     [Fact]
     public void Load_restyles_Europe_offers_its_tree_and_switches_its_looks_at_once()
@@ -41,7 +43,6 @@ public class JobTests
     [Fact]
     public void A_new_civilization_is_added_with_its_name_stats_build_orders_and_texts()
     {
-        _ = Host.Plugin;
         var (reskin, key) = (Data.Reskin, Data.Key);
         Data.Reskin = false;
         Data.Key = "newciv";

@@ -7,6 +7,8 @@ namespace CivTemplate.Tests;
 
 public class MeshTests
 {
+    public MeshTests() => _ = Host.Plugin;
+
     private static void Near(Vector3 expected, Vector3 actual)
     {
         Assert.Equal(expected.x, actual.x, 4);
@@ -41,7 +43,6 @@ public class MeshTests
     [Fact]
     public void A_skinned_model_follows_the_renderer_s_bone_order_and_warns_once_for_a_bone_it_lacks()
     {
-        _ = Host.Plugin;
         var pose = (float f) => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, f, 0, 0, 1 };
         var model = new Model
         {
@@ -74,7 +75,6 @@ public class MeshTests
     [Fact]
     public void A_model_file_is_parsed_with_its_bones_and_cached_on_disk()
     {
-        _ = Host.Plugin;
         var knight = Models.Get("knight")!;
         Assert.Equal(new[] { "Hips", "Spine", "Head" }, knight.Bones);
         Assert.Equal(knight.V!.Length * 4, knight.VertBones!.Length);

@@ -11,7 +11,9 @@ public class TreeTests
 {
     private static (string, int, int)[] Places(TechTree tree) => tree.techs.Select(t => (t.name, t.column, t.row)).ToArray();
 
-    private static DiceModders.ModCore.PlayerOption Option => Host.Plugin.Config != null ? Civs.Options.Single(o => o.Key == "europereskin.tree") : null!;
+    public TreeTests() => _ = Host.Plugin;
+
+    private static DiceModders.ModCore.PlayerOption Option => Civs.Options.Single(o => o.Key == "europereskin.tree");
 
     /// <summary>Lets CivBuilder build its tree anew, as in a new session.</summary>
     private static void ForgetTree()
