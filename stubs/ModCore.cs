@@ -272,13 +272,11 @@ namespace DiceModders.ModCore.Tools
 
         /// <summary>Each sheet's pictures by name: the game's picture each is laid out like, and its pixels.</summary>
         public static readonly Dictionary<string, Dictionary<string, (string Like, Texture2D Picture)>> Sheets = new();
-        public static readonly Dictionary<string, string> Hashes = new();
-
+        /// <summary>The hash names the sheet's cached build, which the stand-in does not keep.</summary>
         public static int AddLike(string sheet, List<Entry> entries, string hash)
         {
             if (!Sheets.TryGetValue(sheet, out var pictures)) Sheets[sheet] = pictures = new();
             foreach (var e in entries) pictures[e.Name] = (e.Like, e.Picture());
-            Hashes[sheet] = hash;
             return entries.Count;
         }
     }
