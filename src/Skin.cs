@@ -25,7 +25,7 @@ internal static partial class Skin
     private static nint weightClass;
     private static nint matrixClass;
 
-    public static unsafe void Set(Mesh c, int[] bi, float[] bw, float[] bp, int nv, int nb)
+    public static unsafe void Set(Mesh mesh, int[] bi, float[] bw, float[] bp, int nv, int nb)
     {
         // Without the native calls nothing is set and the mesh keeps no skinning; the warning is
         // logged once per run.
@@ -38,7 +38,7 @@ internal static partial class Skin
         nint warr = IL2CPP.il2cpp_array_new(weightClass, (ulong)nv);
         // Element data starts after an array header four pointers wide. bi and bw must hold nv * 4
         // entries and bp nb * 16.
-        byte* w = (byte*)((nint)(void*)warr + 4 * IntPtr.Size);
+        byte* w = (byte*)(warr + 4 * IntPtr.Size);
         for (int v = 0; v < nv; v++)
         {
             // Each BoneWeight is 32 bytes: four float weights, then four int indices. Vertex 2
@@ -51,24 +51,24 @@ internal static partial class Skin
                 q[k] = bw[v * 4 + k] > 0 ? bi[v * 4 + k] : 0;
             }
         }
-        setBW(c.Pointer, warr);
-        if (!c.HasVertexAttribute(VertexAttribute.BlendIndices))
+        setBW(mesh.Pointer, warr);
+        if (!mesh.HasVertexAttribute(VertexAttribute.BlendIndices))
         {
-            Data.W("SKIN WARN: weights did not apply on " + c.name);
+            Data.W("SKIN WARN: weights did not apply on " + mesh.name);
         }
 
         nint barr = IL2CPP.il2cpp_array_new(matrixClass, (ulong)nb);
-        float* m = (float*)((nint)(void*)barr + 4 * IntPtr.Size);
+        float* m = (float*)(barr + 4 * IntPtr.Size);
         for (int i = 0; i < nb * 16; i++)
         {
             m[i] = bp[i];
         }
-        setBP(c.Pointer, barr);
+        setBP(mesh.Pointer, barr);
         // getBPC may be missing even when the setters were found, and then the count check is
         // skipped.
-        if (getBPC != null && getBPC(c.Pointer) != nb)
+        if (getBPC != null && getBPC(mesh.Pointer) != nb)
         {
-            Data.W("SKIN WARN: bindpose count " + getBPC(c.Pointer) + " expected " + nb + " on " + c.name);
+            Data.W("SKIN WARN: bindpose count " + getBPC(mesh.Pointer) + " expected " + nb + " on " + mesh.name);
         }
     }
 }
