@@ -221,8 +221,8 @@ internal static class Swapper
     private static void Root(GameObject go, string label, MeshFilter[] filters, SkinnedMeshRenderer[] skinned, System.Func<string, string> modelFor, Model main, string why, string note = null)
     {
         int swapped = 0, emptied = 0, left = 0, moved = 0;
-        var seen = new System.Collections.Generic.SortedSet<string>();
-        var untouched = new System.Collections.Generic.SortedSet<string>();
+        var seen = new SortedSet<string>();
+        var untouched = new SortedSet<string>();
         MeshFilter first = null;
         SkinnedMeshRenderer firstSkin = null;
         foreach (var mf in filters)
@@ -240,7 +240,7 @@ internal static class Swapper
             {
                 // Wall groups are placed without a transform relative to the root. Every other
                 // group is placed relative to it.
-                mf.sharedMesh = Models.Placed(model, Models.ForStatic(model, mf.GetComponent<MeshRenderer>()), g, g.StartsWith("wall-", System.StringComparison.Ordinal) ? (float[]?)null : Models.Relative(mf.transform, go.transform));
+                mf.sharedMesh = Models.Placed(model, Models.ForStatic(model, mf.GetComponent<MeshRenderer>()), g, g.StartsWith("wall-", System.StringComparison.Ordinal) ? null : Models.Relative(mf.transform, go.transform));
                 if (model.FloatMesh != null) Float(mf, model);
 
                 if (first == null) first = mf;
