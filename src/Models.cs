@@ -393,10 +393,8 @@ internal static class Models
         if (m.Bones != null && x.Weighted && x.VB != null && x.VB.Length == x.V!.Length * 4)
         { m.VertBones = x.VB; m.VertWeights = x.VW; }
         else if (m.Bones != null) { W($"WARN {name}: 'bones' line but vertex weights do not match; loaded as a static model"); m.Bones = null; }
-        var prs = x.V!;
         // This count uses the full list, so the logged triangle count includes the floating part.
-        var trs = x.T!;
-        W($"loaded {name}{(parsed ? " (parsed text, cached)" : " (cache)")}: {prs.Length} verts, {trs.Length / 3} tris"
+        W($"loaded {name}{(parsed ? " (parsed text, cached)" : " (cache)")}: {x.V!.Length} verts, {x.T!.Length / 3} tris"
           + (m.CropTris != null ? $", crops {m.CropTris.Length / 3}" : "")
           + (m.SailTris != null ? $", sail {m.SailTris.Length / 3}" : "")
           + (m.Skinned ? $", skinned ({m.Bones!.Length} bones, {m.BindPoses.Count} bind poses)" : "")
@@ -535,13 +533,12 @@ internal static class Models
         if (model.Variants.TryGetValue(key, out var same)) return same;
         var mesh = UnityEngine.Object.Instantiate(model.Mesh);
         mesh.name = model.Mesh.name + "#" + key;
-        var one = new int[] { };
         // Without a crop split the body slot gets every triangle, crops included.
         var tris = !custom ? model.AllTris : model.BaseTris ?? Array.Empty<int>();
         mesh.subMeshCount = mats.Length;
         // Slots other than the body's and the crops' get an empty submesh, so their materials draw
         // nothing.
-        for (var i = 0; i < mats.Length; i++) mesh.SetTriangles(i == body ? tris : custom && i == crop ? model.CropTris! : one, i);
+        for (var i = 0; i < mats.Length; i++) mesh.SetTriangles(i == body ? tris : custom && i == crop ? model.CropTris! : Array.Empty<int>(), i);
         model.Variants[key] = Keep(mesh);
         W($"material slots {model.Name}: body -> {body} ({mats[body].name})" + (custom ? $", crops -> {crop} ({mats[crop].name})" : ""));
         return mesh;
