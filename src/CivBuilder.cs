@@ -30,7 +30,7 @@ internal static class CivBuilder
         // civilization here.
         var name = text.Has("civilization.name") ? text.Get("civilization.name", "en") : Data.Token;
 
-        // One of the two registries, depending on what you write in mod.json.
+        // One of the two registries, depending on what you write in civ.json.
         if (Data.Reskin)
         {
             Id = Data.LookId;
@@ -64,16 +64,16 @@ internal static class CivBuilder
         }
         // Set here because RenderPictures reads it when the last picture set comes in.
         SheetName = $"{name} Text";
-        // 5. Words: only a civilization of its own brings its texts; a reskin keeps the look-alike's.
+        // Words: only a civilization of its own brings its texts; a reskin keeps the look-alike's.
         if (!Data.Reskin)
             ModCore.Civilizations.SetTexts(Id, text);
 
-        // 6. Ground, nature and hill colours.
-        foreach (var (map, x, color) in Data.GroundCells) Skins!.GroundColour(map, x, color);
-        foreach (var (map, x, color) in Data.NatureCells) Skins!.NatureColour(map, x, color);
-        foreach (var (map, x, color) in Data.HillCells) Skins!.HillColour(map, x, color);
+        // Ground, nature and hill colours.
+        foreach (var (x, y, color) in Data.GroundCells) Skins!.GroundColour(x, y, color);
+        foreach (var (x, y, color) in Data.NatureCells) Skins!.NatureColour(x, y, color);
+        foreach (var (x, y, color) in Data.HillCells) Skins!.HillColour(x, y, color);
 
-        // 7. Caches: the text sheet and the models' disk cache, before any game is loaded.
+        // Caches: the text sheet and the models' disk cache, before any game is loaded.
         TextureCache.Prefetch(SheetName);
         DiskCache.Prefetch(DiskCache.FilesOf(Models.CacheFolder));
 
@@ -158,10 +158,9 @@ internal static class CivBuilder
                     Swapper.Building(copy, "civ");
                     Relink(copy.gameObject, ragdollCopies);
                     copies[original.Pointer] = copy;
-                    var source = copy;
                     // A picture set is queued once per copied prefab, and only when a model file
                     // exists for it.
-                    if (HasModel(original)) pictures.Add(new(original.icons, copy.gameObject, icons => source.icons = icons, false));
+                    if (HasModel(original)) pictures.Add(new(original.icons, copy.gameObject, icons => copy.icons = icons, false));
                 }
                 // Runs on reused copies too, so every building type name is mapped.
                 Skins!.Building(item.name, copy);
@@ -237,16 +236,15 @@ internal static class CivBuilder
             // The key prefix keeps cache names apart between civilizations.
             var cacheName = $"{Data.Key} {p.Copy.name}";
             names.Add(cacheName);
-            var source = p;
             IconRenderer.PlayerColours(cacheName, p.Copy, p.Unit ? IconView.Unit : IconView.Building, Mathf.RoundToInt(size.width), Mathf.RoundToInt(size.height), delegate (Sprite[] sprites)
             {
                 // Slots without a rendered sprite keep the original.
-                var count = Math.Min(sprites.Length, source.Original!.Length);
+                var count = Math.Min(sprites.Length, p.Original!.Length);
                 // Same length as the original array, so slot positions are kept.
-                var replaced = new Il2CppReferenceArray<Sprite>(source.Original.Length);
-                for (var i = 0; i < source.Original!.Length; i++)
+                var replaced = new Il2CppReferenceArray<Sprite>(p.Original.Length);
+                for (var i = 0; i < p.Original!.Length; i++)
                 {
-                    var orig = source.Original[i];
+                    var orig = p.Original[i];
                     if (i >= count || orig == null) { replaced[i] = orig!; continue; }
                     var set = sprites[i];
                     set.name = SpriteName(orig.name);
@@ -254,7 +252,7 @@ internal static class CivBuilder
                     // ReadableCopy is passed as a factory and runs only if AddLike calls it.
                     texts.Add(new(set.name, orig.name, () => Sprites.ReadableCopy(set)));
                 }
-                source.Set!(replaced);
+                p.Set!(replaced);
                 if (--left != 0) return;
                 // All sets are in place: their sprites go into the text sheet.
                 var key = new StringBuilder();
